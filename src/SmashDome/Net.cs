@@ -124,7 +124,7 @@ namespace SmashDome
 
         /// <summary>
         /// Packs each field as 4 bytes in the machine's byte order. The w components are not
-        /// written, so the result is 72 bytes: 3 ints followed by 15 floats.
+        /// written, so the result is 84 bytes: 3 ints followed by 18 floats.
         /// </summary>
         public byte[] MsgToBytes()
         {
@@ -268,6 +268,9 @@ namespace SmashDome
 		private const int ADDPLAYER = 5;
 		private const int REMPLAYER = 6;
         public int playerType = 1;
+        // The game server's address.
+        public string host = "203.0.113.10";
+        public int port = 55555;
 
         private int id;
         /// <summary>
@@ -286,7 +289,7 @@ namespace SmashDome
 
 		private Mutex mutex = new Mutex();
 		/// <summary>
-		/// players maps id to spawned GameObject, and playersPos maps id to its Player component.
+		/// players maps id to spawned GameObject, and playersPos maps id to its PlayerVR component.
 		/// Both use the id as key.
 		/// </summary>
 		private Hashtable players = new Hashtable();
@@ -320,7 +323,7 @@ namespace SmashDome
         {
 			cli = new TcpClient();
             // Initialize TcpClient - connects to specified server
-			cli.Connect("203.0.113.10", 55555);
+			cli.Connect(host, port);
 
             // If connected
             if (cli.Connected)
@@ -501,9 +504,9 @@ namespace SmashDome
             try
             {
             Debug.Log(msg.from);
-			// A MOVE for an id not yet spawned finds no Player. The resulting exception is caught,
+			// A MOVE for an id not yet spawned finds no PlayerVR. The resulting exception is caught,
 			// so that update is dropped.
-			Player p = ((Player)playersPos[msg.from]);
+			PlayerVR p = ((PlayerVR)playersPos[msg.from]);
 			Vector3 v = new Vector3(msg.x,msg.y,msg.z);
 			Quaternion rotIdentity = Quaternion.Euler(new Vector3(0.0f, 0.0f, 0.0f));
 			p.position = v;
@@ -532,7 +535,7 @@ namespace SmashDome
         {
             try
             {
-			Player p = ((Player)playersPos[msg.from]);
+			PlayerVR p = ((PlayerVR)playersPos[msg.from]);
 			Quaternion q = new Quaternion (msg.xr, msg.yr, msg.zr, msg.wr);
 			p.rotate = q;
             }catch(Exception e)
@@ -576,7 +579,7 @@ namespace SmashDome
                     {
                         Debug.Log("ERROR");
                     }
-					playersPos.Add(pData.id, p.GetComponent<Player>());
+					playersPos.Add(pData.id, p.GetComponent<PlayerVR>());
                     // Movement, audio and camera are turned off so the copy takes no local input
                     // and renders no second view.
                     p.GetComponent<CharacterController>().enabled = false;
