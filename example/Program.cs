@@ -1,6 +1,6 @@
 // The start: plays the engine's part. It builds the scene as a Unity scene would hold it, runs its
 // frames for the given seconds while moving the local player as a player's input would, quits, and
-// prints what the scene holds.
+// prints what the scene holds, the copies of the other players among it.
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -27,9 +27,16 @@ public static class Example
             PlayerLoop.Frame();
         }
         PlayerLoop.Quit();
+        // Lets the reader thread end, and print so, before the summary.
+        Thread.Sleep(200);
 
         Console.WriteLine("local player: " + net.localPlayer.name);
         Console.WriteLine("tree.player: " + net.tree.player?.name);
+        foreach (Transform copy in net.transform)
+        {
+            var pose = copy.GetComponent<PlayerVR>();
+            Console.WriteLine($"{copy.gameObject.name} at {copy.position} turned {copy.eulerAngles}, left hand at {pose.lHand.transform.position} turned {pose.lHand.transform.eulerAngles}, right hand at {pose.rHand.transform.position} turned {pose.rHand.transform.eulerAngles}");
+        }
         Console.WriteLine($"targets shown: layer 9 in view {targets[0].enabled}, layer 9 behind {targets[1].enabled}, layer 0 in view {targets[2].enabled}");
     }
 
@@ -75,6 +82,11 @@ public static class Example
         net.PCPlayer = prefab;
         net.localPlayer = new GameObject("LocalPlayer");
         net.tree = new GameObject("Octree").AddComponent<Octree>();
+        if (playerType == 2)
+        {
+            net.lHand = Hand(net.localPlayer, "LeftHand", 90);
+            net.rHand = Hand(net.localPlayer, "RightHand", -90);
+        }
         return net;
     }
 
@@ -87,10 +99,15 @@ public static class Example
         return hand;
     }
 
-    // The local player walks along x, turning as it goes.
+    // The local player walks along x, turning as it goes, and raises its hands.
     public static void Move(Net net, float time)
     {
         net.localPlayer.transform.position = new Vector3(time, 0, 2);
         net.localPlayer.transform.eulerAngles = new Vector3(0, 45 * time, 0);
+        if (net.lHand != null)
+        {
+            net.lHand.transform.localPosition = new Vector3(-0.3f, 1 + 0.1f * time, 0.3f);
+            net.rHand.transform.localPosition = new Vector3(0.3f, 1 + 0.1f * time, 0.3f);
+        }
     }
 }

@@ -515,12 +515,12 @@ namespace SmashDome
             if (msg.playerType == 2)
             {
                 v = new Vector3(msg.lHx, msg.lHy, msg.lHz);
-                rotIdentity = Quaternion.Euler(new Vector3(msg.lHxr, msg.lHyr, msg.lHzr));
+                rotIdentity = new Quaternion(msg.lHxr, msg.lHyr, msg.lHzr, msg.lHwr);
                 p.lHandPos = v;
                 p.lHandRot = rotIdentity;
 
                 v = new Vector3(msg.rHx, msg.rHy, msg.rHz);
-                rotIdentity = Quaternion.Euler(new Vector3(msg.rHxr, msg.rHyr, msg.rHzr));
+                rotIdentity = new Quaternion(msg.rHxr, msg.rHyr, msg.rHzr, msg.rHwr);
                 p.rHandPos = v;
                 p.rHandRot = rotIdentity;
             }
