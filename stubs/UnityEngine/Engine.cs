@@ -100,8 +100,9 @@ namespace UnityEngine
 
         public static void Frame()
         {
-            Time.deltaTime = (float)(clock.Elapsed.TotalSeconds - lastFrame);
-            lastFrame = clock.Elapsed.TotalSeconds;
+            double now = clock.Elapsed.TotalSeconds;
+            Time.deltaTime = (float)(now - lastFrame);
+            lastFrame = now;
             List<MonoBehaviour> scripts = Scripts();
             foreach (MonoBehaviour script in scripts.Where(s => s.enabled && started.Add(s)))
             {
