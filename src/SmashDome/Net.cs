@@ -295,8 +295,8 @@ namespace SmashDome
 		private Hashtable players = new Hashtable();
 		private Hashtable playersPos = new Hashtable();
 		/// <summary>
-		/// Receive threads only enqueue. Update drains the queues, because Unity objects must be
-		/// created and destroyed on the main thread.
+		/// The reader thread only enqueues. Update drains the queues, because Unity objects must be
+		/// created and destroyed on the main thread. Both sides hold mutex while they touch a queue.
 		/// </summary>
 		private Queue<NewPlayer> addPlayerQ = new Queue<NewPlayer>();
 		private Queue<int> destroyQ = new Queue<int>();
@@ -323,7 +323,14 @@ namespace SmashDome
         {
 			cli = new TcpClient();
             // Initialize TcpClient - connects to specified server
-			cli.Connect(host, port);
+            try
+            {
+                cli.Connect(host, port);
+            }
+            catch (SocketException e)
+            {
+                Debug.Log(e.Message);
+            }
 
             // If connected
             if (cli.Connected)
@@ -387,13 +394,11 @@ namespace SmashDome
                         str += ((char)i).ToString();
                     } while (i != (int)'}');
                     
-                    // Each message is handled on its own thread, so messages may be handled in a
-                    // different order from arrival.
-                    var receiver = new Thread(TranslateMsg);
-                    receiver.Start(str);
+                    // Messages are handled here, one at a time, in the order they arrive.
+                    TranslateMsg(str);
                 }
             }
-            catch(SocketException e)
+            catch(Exception e)
             {
                 Debug.Log("Exception Handled " + e.StackTrace);
             }
@@ -431,7 +436,7 @@ namespace SmashDome
         {
 			string json;
 			try{
-				// obj is the string passed to Thread.Start in RecvMsg.
+				// obj is the string that RecvMsg read.
 				json = (string)obj;
 			}catch(InvalidCastException e){
 				Debug.Log("InvalidCastException");
@@ -477,10 +482,14 @@ namespace SmashDome
             {
                 byte[] bytes = MsgToBytes(msg);
 
-                stream.Write(bytes, 0, bytes.Length);
+                // SYNC goes out from the reader thread and MOVE from Update, one write at a time.
+                lock (cli)
+                {
+                    stream.Write(bytes, 0, bytes.Length);
+                }
                 UnityEngine.Debug.Log("MESSAGE SENT");
             }
-            catch (SocketException e)
+            catch (Exception e)
             {
 
                 Debug.Log(e.StackTrace);
@@ -495,7 +504,9 @@ namespace SmashDome
 			p.id = id;
 			// Type 0 marks the local player. Update decides by id, not by type.
 			p.type = 0;	//Player;
+			mutex.WaitOne();
 			addPlayerQ.Enqueue(p);
+			mutex.ReleaseMutex();
 		}
 
         // Player movement.
@@ -550,19 +561,25 @@ namespace SmashDome
 			NewPlayer pData = new NewPlayer();
 			pData.id = msg.from;
 			pData.type = msg.type; 
+			mutex.WaitOne();
 			addPlayerQ.Enqueue(pData);
+			mutex.ReleaseMutex();
 		}
 		
 		public void RemovePlayer(Message msg)
 		{
+			mutex.WaitOne();
 			destroyQ.Enqueue(msg.from);
+			mutex.ReleaseMutex();
 		}
 		
 		void Update()
 		{
 			while(addPlayerQ.Count > 0)
 			{
+				mutex.WaitOne();
 				NewPlayer pData = addPlayerQ.Dequeue();
+				mutex.ReleaseMutex();
 				// Entries for other ids spawn a copy. The entry for this client's own id only
 				// names and records the existing localPlayer.
 				if(pData.id != id)
@@ -600,7 +617,9 @@ namespace SmashDome
 				}
 			}
 			while(destroyQ.Count > 0){
+				mutex.WaitOne();
 				int playerId = destroyQ.Dequeue();
+				mutex.ReleaseMutex();
 				Destroy((GameObject)players[playerId]);
 				players.Remove(playerId);
 				playersPos.Remove(playerId);
