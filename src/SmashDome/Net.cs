@@ -605,12 +605,14 @@ namespace SmashDome
 					p.GetComponentInChildren<Camera>().enabled = false;
 					p.transform.position += new Vector3(0,1,0);
 					
-					// Sends this client's current position each time another player is spawned.
-					SendMsg(new Message(MOVE, id, localPlayer.transform.position.x, localPlayer.transform.position.y, localPlayer.transform.position.z));
+					// Sends this client's current position and rotation each time another player is spawned.
+					// playerType 0: no hands go with it, so receivers keep the hands they have.
+					SendMsg(new Message(MOVE, id, 0, localPlayer.transform.position.x, localPlayer.transform.position.y, localPlayer.transform.position.z, localPlayer.transform.rotation.x, localPlayer.transform.rotation.y, localPlayer.transform.rotation.z, localPlayer.transform.rotation.w));
 					
 				}else if (pData.id == id ){
 					localPlayer.name = "NetworkPlayer:" + pData.id;
 					tree.player = localPlayer;
+					logged_in = true;
 					// These baselines keep the first MOVE from going out until the pose changes.
 					prevPos = localPlayer.GetComponent<Transform>().position;
 					prevRot = localPlayer.GetComponent<Transform>().rotation;
@@ -635,10 +637,10 @@ namespace SmashDome
                 if (curTime < sendDelay+1.0f){
 					curTime += Time.deltaTime;
 				}
-				// A send needs both the delay to have passed and a change in body pose; hand
+				// A send needs log-in, the delay to have passed and a change in body pose; hand
 				// movement alone sends nothing. At 90 fps, a frame is about 0.011 s, so a moving
 				// player sends every third frame.
-				if(curTime > sendDelay && (prevPos != trans.position || prevRot != trans.rotation)){
+				if(logged_in && curTime > sendDelay && (prevPos != trans.position || prevRot != trans.rotation)){
 					Vector3 v = trans.position;
 					Quaternion q = trans.rotation;
 					curTime = 0;
