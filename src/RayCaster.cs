@@ -28,20 +28,19 @@ public class RayCaster : MonoBehaviour
 		RaycastHit hit;
 		// On a 1920x1080 screen this gives 63 columns by 35 rows, so 2205 rays per frame.
 		int stride = 30;
-		for(float x = 0.0f; x < yres - stride; x+=stride)
+		for(float y = 0.0f; y < yres - stride; y+=stride)
 		{
-			for(float y = 0.0f; y < xres - stride; y+=stride)
+			for(float x = 0.0f; x < xres - stride; x+=stride)
 			{
-				// x steps over the height and y over the width, so (y, x) gives column then row.
-				Vector3 screenPoint = new Vector3(y, x, 0.0f);
+				Vector3 screenPoint = new Vector3(x, y, 0.0f);
 				Ray ray = Camera.main.ScreenPointToRay(screenPoint);
                 if (Physics.Raycast(ray.origin, ray.direction, out hit, Mathf.Infinity, mask))
 				{
 					Debug.DrawRay(ray.origin, ray.direction * hit.distance, Color.gray);
 					Debug.Log("Did Hit");
 					// The hit object must carry a MeshRenderer, or the next line throws.
-					var heat = hit.transform.gameObject.GetComponent<MeshRenderer>();
-					heat.enabled = true;
+					var meshRenderer = hit.transform.gameObject.GetComponent<MeshRenderer>();
+					meshRenderer.enabled = true;
 				}
 			}
 		}
