@@ -376,7 +376,6 @@ namespace SmashDome
 		/// </summary>
 		public void RecvMsg()
 		{
-            int t = cli.ReceiveBufferSize;
             try
             {
                 while(true)
@@ -385,14 +384,14 @@ namespace SmashDome
                     int i;
                     do
                     {
-                        i = (int)stream.ReadByte();
+                        i = stream.ReadByte();
                         // -1 means the stream was closed; the thread then ends.
                         if (i == -1)
                         {
                             return;
                         }
-                        str += ((char)i).ToString();
-                    } while (i != (int)'}');
+                        str += (char)i;
+                    } while (i != '}');
                     
                     // Messages are handled here, one at a time, in the order they arrive.
                     TranslateMsg(str);
