@@ -518,21 +518,20 @@ namespace SmashDome
 			// so that update is dropped.
 			PlayerVR p = ((PlayerVR)playersPos[msg.from]);
 			Vector3 v = new Vector3(msg.x,msg.y,msg.z);
-			Quaternion rotIdentity = Quaternion.Euler(new Vector3(0.0f, 0.0f, 0.0f));
 			p.position = v;
 			p.rotate = new Quaternion (msg.xr, msg.yr, msg.zr, msg.wr);
             // Hand fields are applied only when the sender's playerType is 2.
             if (msg.playerType == 2)
             {
                 v = new Vector3(msg.lHx, msg.lHy, msg.lHz);
-                rotIdentity = new Quaternion(msg.lHxr, msg.lHyr, msg.lHzr, msg.lHwr);
+                Quaternion handRot = new Quaternion(msg.lHxr, msg.lHyr, msg.lHzr, msg.lHwr);
                 p.lHandPos = v;
-                p.lHandRot = rotIdentity;
+                p.lHandRot = handRot;
 
                 v = new Vector3(msg.rHx, msg.rHy, msg.rHz);
-                rotIdentity = new Quaternion(msg.rHxr, msg.rHyr, msg.rHzr, msg.rHwr);
+                handRot = new Quaternion(msg.rHxr, msg.rHyr, msg.rHzr, msg.rHwr);
                 p.rHandPos = v;
-                p.rHandRot = rotIdentity;
+                p.rHandRot = handRot;
             }
             }catch(Exception e)
             {
