@@ -649,8 +649,8 @@ namespace SmashDome
                     if (lHand != null && rHand != null) // is vr player
                     {
                         
-                        SendMsg(new Message(MOVE, id, playerType, v.x, v.y, v.z, q.x, q.y, q.z, q.w, lHandTran.transform.localPosition.x, lHandTran.transform.localPosition.y, lHandTran.transform.localPosition.z, lHandTran.transform.rotation.x, lHandTran.transform.rotation.y, lHandTran.transform.rotation.z,
-                            lHandTran.transform.rotation.w, rHandTran.transform.localPosition.x, rHandTran.transform.localPosition.y, rHandTran.transform.localPosition.z, rHandTran.transform.rotation.x, rHandTran.transform.rotation.y, rHandTran.transform.rotation.z, rHandTran.transform.rotation.w));
+                        SendMsg(new Message(MOVE, id, playerType, v.x, v.y, v.z, q.x, q.y, q.z, q.w, lHandTran.localPosition.x, lHandTran.localPosition.y, lHandTran.localPosition.z, lHandTran.rotation.x, lHandTran.rotation.y, lHandTran.rotation.z,
+                            lHandTran.rotation.w, rHandTran.localPosition.x, rHandTran.localPosition.y, rHandTran.localPosition.z, rHandTran.rotation.x, rHandTran.rotation.y, rHandTran.rotation.z, rHandTran.rotation.w));
                         
                     }
                     else // is pc player
