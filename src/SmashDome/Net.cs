@@ -431,17 +431,8 @@ namespace SmashDome
 		}
         
         //Interpret incoming messages
-		public void TranslateMsg(System.Object obj)
+		public void TranslateMsg(string json)
         {
-			string json;
-			try{
-				// obj is the string that RecvMsg read.
-				json = (string)obj;
-			}catch(InvalidCastException e){
-				Debug.Log("InvalidCastException");
-				return;
-			}
-			
 			Message msg = JsonToMsg(json);
 			Debug.Log(json);
             switch (msg.type)
